@@ -159,7 +159,7 @@ namespace BelmeNia {
         // ほとんど見えない色
         if (State == Mode.Draw && Tool == Tool.Spot) Spot(g, a);
         Render.Inks(g, Board.Items, DateTime.Now, Life);
-        if (cur != null) Render.One(g, cur);
+        if (cur != null) Render.One(g, cur, 1f);
         if (State == Mode.Draw && Tool == Tool.Eraser) {
           float r = EraserR;
           using (var pen = new Pen(Color.FromArgb(200, 120, 120, 120), 1.5f))
