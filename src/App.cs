@@ -322,8 +322,9 @@ namespace BelmeNia {
         var path = Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
         using (var bmp = new Bitmap(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb)) {
           // CaptureBlt includes layered windows, which the overlay needs to appear in the copied
-          // image.
-          using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(area.X, area.Y, 0, 0, area.Size, CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+          // image. Mono accepts only SourceCopy, and X11 has no layered windows for CaptureBlt to
+          // take in, so it gets SourceCopy alone.
+          using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(area.X, area.Y, 0, 0, area.Size, Type.GetType("Mono.Runtime") != null ? CopyPixelOperation.SourceCopy : CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
           bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
           Clipboard.SetImage(bmp);
         }
