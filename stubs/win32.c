@@ -53,11 +53,18 @@ static void begin(void) {
   monoHandler = XSetErrorHandler(note);
 }
 
-/* Waits for the server's answer, gives Mono its error handler back; 0 when a request was refused. */
-static int end(void) {
+/* Waits for the server's answer; 0 when a request since the last one was refused. */
+static int settle(void) {
   XSync(dpy, False);
-  XSetErrorHandler(monoHandler);
   int ok = !refused;
+  refused = 0;
+  return ok;
+}
+
+/* Settles, gives Mono its error handler back and lets go of the lock. */
+static int end(void) {
+  int ok = settle();
+  XSetErrorHandler(monoHandler);
   pthread_mutex_unlock(&lock);
   return ok;
 }
@@ -117,8 +124,7 @@ int RegisterHotKey(void *h, int id, unsigned mods, unsigned vk) {
   begin();
   KeyCode code = s == NoSymbol ? 0 : XKeysymToKeycode(dpy, s);
   if (code) grab(code, m, 1);
-  int ok = end() && code && nhots < 16;
-  begin();
+  int ok = settle() && code && nhots < 16;
   if (ok) hots[nhots++] = (Hot) { (Window)h, id, code, m, (mods & 0x4000) != 0, 0 };
   else if (code) grab(code, m, 0);   /* another client holds it: let go of what was taken */
   end();
@@ -164,16 +170,18 @@ int UpdateLayeredWindow(void *h, void *dst, void *pd, void *ps, void *src, void 
 static struct { Window h; int index, value; } styles[32];
 static int nstyles;
 
-int GetWindowLong(void *h, int index) {
-  for (int i = 0; i < nstyles; i++) if (styles[i].h == (Window)h && styles[i].index == index) return styles[i].value;
-  return 0;
+static int style(void *h, int index) {   /* its place in the table; nstyles when it has none */
+  int i = 0;
+  while (i < nstyles && !(styles[i].h == (Window)h && styles[i].index == index)) i++;
+  return i;
 }
 
+int GetWindowLong(void *h, int index) { int i = style(h, index); return i < nstyles ? styles[i].value : 0; }
+
 int SetWindowLong(void *h, int index, int value) {
-  int was = GetWindowLong(h, index), i = 0;
-  while (i < nstyles && !(styles[i].h == (Window)h && styles[i].index == index)) i++;
+  int i = style(h, index), was = i < nstyles ? styles[i].value : 0;
   if (i == nstyles && nstyles < 32) nstyles++;
-  if (i < 32) styles[i].h = (Window)h, styles[i].index = index, styles[i].value = value;
+  if (i < nstyles) styles[i].h = (Window)h, styles[i].index = index, styles[i].value = value;
   if (index != -20) return was;
   begin();
   Window w = (Window)h, root, parent, *kids;
