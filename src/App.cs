@@ -41,7 +41,7 @@ namespace BelmeNia {
     public float Width = 4f;
     public bool Fade = false;
     public double Life = 3.0;
-    public int BoardKind = 0;                 // 0=なし 1=黒板 2=ホワイトボード
+    public int BoardKind = 0;                 // 0=なし 1=ホワイトボード 2=黒板
     public Mode State = Mode.Hidden;
 
     readonly NotifyIcon tray;
@@ -304,7 +304,7 @@ namespace BelmeNia {
     /// <summary>
     /// Picking a color implies drawing, so eraser and spotlight switch back to the pen.
     /// </summary>
-    public void SetColor(Color c) { Color = c; if (Tool == Tool.Eraser || Tool == Tool.Spot) Tool = Tool.Pen; bar.Sync(); Keep(); }
+    public void SetColor(Color c) { Color = c; if (Tool == Tool.Eraser || Tool == Tool.Spot) SetTool(Tool.Pen); bar.Sync(); Keep(); }
     public void SetWidth(float w) { Width = w; bar.Sync(); Keep(); }
     public void SetFade(bool on) { Fade = on; bar.Sync(); Keep(); }
     public void SetBoard(int k) { BoardKind = k; bar.Sync(); Redraw(); }
