@@ -85,7 +85,7 @@ namespace BelmeNia {
       hub.CreateControl();
       // Reading Handle forces the window handle to exist before RegisterHotKey uses it; without it
       // the handle could be created later and registration would bind to nothing.
-      var h = hub.Handle;   // 作っておく
+      _ = hub.Handle;   // 作っておく
       hub.Hot = Toggle;
 
       tray = new NotifyIcon {
@@ -252,11 +252,11 @@ namespace BelmeNia {
 
     void TextAt(PointF p) {
       var input = new TextInput(Point.Round(p), Color, FontSize());
-      // Position, color, fade and font size are captured now, because the user may change tools or
+      // Color, fade and font size are captured now, because the user may change tools or
       // settings before the text box is finished. Width is read again when Done runs.
-      var at = p; var col = Color; var fade = Fade; var fs = FontSize();
+      var col = Color; var fade = Fade; var fs = FontSize();
       input.Done = s => {
-        if (!string.IsNullOrWhiteSpace(s)) Add(new Ink { Tool = Tool.Text, Color = col, Width = Width, Text = s, FontSize = fs, Pts = { at }, Fade = fade });
+        if (!string.IsNullOrWhiteSpace(s)) Add(new Ink { Tool = Tool.Text, Color = col, Width = Width, Text = s, FontSize = fs, Pts = { p }, Fade = fade });
         if (State == Mode.Draw) { ov.Activate(); ov.Focus(); }
       };
       input.Show(ov); input.Activate(); input.Box.Focus();
@@ -296,7 +296,7 @@ namespace BelmeNia {
       }
       // D1..D7 map in order onto the seven entries of COLORS; this range must match the array
       // length.
-      if (code >= Keys.D1 && code <= Keys.D7) { SetColor(COLORS[(int)code - (int)Keys.D1]); return true; }
+      if (code >= Keys.D1 && code <= Keys.D7) { SetColor(COLORS[code - Keys.D1]); return true; }
       return false;
     }
 
@@ -341,10 +341,10 @@ namespace BelmeNia {
       var m = new ContextMenuStrip();
       m.Items.Add("✏ 書く", null, (s, e) => Enter());
       var hk = new ToolStripMenuItem("ホットキー");
-      foreach (var h in HOTKEYS) { var hh = h; hk.DropDownItems.Add(new ToolStripMenuItem(h.Replace("+", " + "), null, (s, e) => Hotkey(hh, false)) { Tag = h }); }
+      foreach (var h in HOTKEYS) { hk.DropDownItems.Add(new ToolStripMenuItem(h.Replace("+", " + "), null, (s, e) => Hotkey(h, false)) { Tag = h }); }
       m.Items.Add(hk);
       var fade = new ToolStripMenuItem("消えるインクの時間");
-      foreach (int sec in new[] { 2, 3, 5, 10 }) { var ss = sec; fade.DropDownItems.Add(new ToolStripMenuItem(sec + " 秒", null, (s, e) => { Life = ss; Keep(); }) { Tag = sec }); }
+      foreach (int sec in new[] { 2, 3, 5, 10 }) { fade.DropDownItems.Add(new ToolStripMenuItem(sec + " 秒", null, (s, e) => { Life = sec; Keep(); }) { Tag = sec }); }
       m.Items.Add(fade);
       var auto = new ToolStripMenuItem("Windows の起動時に開く", null, (s, e) => SetAuto(!IsAuto()));
       m.Items.Add(auto);
@@ -372,7 +372,7 @@ namespace BelmeNia {
       uint mods; Keys key;
       foreach (var h in list) {
         if (!Logic.ParseHotkey(h, out mods, out key)) continue;
-        if (RegisterHotKey(hub.Handle, 1, mods | 0x4000 /*MOD_NOREPEAT*/, (uint)key)) {
+        if (RegisterHotKey(hub.Handle, 1, mods | Logic.MOD_NOREPEAT, (uint)key)) {
           // The switch notice is skipped on first registration (hotkey still null), so the
           // start-up balloon is the only message then.
           if (hotkey != null && h != want) tray.ShowBalloonTip(5000, "ネコペン", want + " はほかのアプリが使っているので " + h + " にしました", ToolTipIcon.Info);

@@ -328,7 +328,7 @@ namespace BelmeNia
                 else if (up == "ALT") mods |= MOD_ALT;
                 else if (up == "SHIFT") mods |= MOD_SHIFT;
                 else if (up == "WIN") mods |= MOD_WIN;
-                else if (up.Length == 1 && char.IsDigit(up[0])) key = (Keys)('0' + (up[0] - '0'));
+                else if (up.Length == 1 && char.IsDigit(up[0])) key = (Keys)up[0];
                 else if (Enum.TryParse<Keys>(part, true, out k)) key = k;
                 else return false;
             }
@@ -340,7 +340,7 @@ namespace BelmeNia
         /// <summary>快捷键显示：单键保持原样，多键写为 "Ctrl + Shift + P"</summary>
         public static string HotkeyText(string s)
         {
-            return (s ?? "").Replace("Ctrl", "Ctrl").Replace("+", " + ");
+            return (s ?? "").Replace("+", " + ");
         }
     }
 }

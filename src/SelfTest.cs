@@ -40,7 +40,7 @@ namespace BelmeNia
             ok(Logic.FadeAlpha(t0, t0.AddSeconds(3), 3) == 0, "fade 消える");
             // With a 1 second life the fade takes the second half: at 0.25 s the ink is still
             // fully opaque, and at 1.5 s it has reached 0.
-            ok(Math.Abs(Logic.FadeAlpha(t0, t0.AddSeconds(1.5), 1) - 0) < 0.01f &&
+            ok(Math.Abs(Logic.FadeAlpha(t0, t0.AddSeconds(1.5), 1)) < 0.01f &&
                Logic.FadeAlpha(t0, t0.AddSeconds(0.25), 1) == 1, "fade 短い時は半分の時間で薄く");
 
             // あたり判定 ----------------------------------------------------
@@ -130,10 +130,10 @@ namespace BelmeNia
             var tb = new Board();
             // Only this item has Fade set, so at 5 s with a 3 s life Prune removes it and leaves
             // keep.
-            var solid = new Ink { Tool = Tool.Line, Fade = true, Born = t0, Pts = { pt(0, 0), pt(9, 9) } };
+            var fading = new Ink { Tool = Tool.Line, Fade = true, Born = t0, Pts = { pt(0, 0), pt(9, 9) } };
             var keep = new Ink { Tool = Tool.Line, Born = t0, Pts = { pt(0, 0), pt(9, 9) } };
             tb.Add(keep);
-            tb.Add(solid);
+            tb.Add(fading);
             ok(tb.AnyFading, "消えるインクあり");
             ok(tb.Prune(t0.AddSeconds(5), 3) == 1 && tb.Count == 1 && !tb.AnyFading, "消えた物を外す");
             // The pruned fading item leaves no undo entry, so this Undo takes back the Add of
@@ -153,9 +153,8 @@ namespace BelmeNia
 
             // キー割り当て：大文字小文字・区切りの空白 ----------------
             uint mods; Keys key;
-            // mods 3 = Alt 1 | Ctrl 2, and 6 = Ctrl 2 | Shift 4, as in RegisterHotKey.
-            ok(Logic.ParseHotkey("Ctrl+Alt+P", out mods, out key) && mods == 3u && key == Keys.P, "Ctrl+Alt+P");
-            ok(Logic.ParseHotkey("Ctrl+Shift+F9", out mods, out key) && key == Keys.F9 && mods == 6u, "F9");
+            ok(Logic.ParseHotkey("Ctrl+Alt+P", out mods, out key) && mods == (Logic.MOD_CTRL | Logic.MOD_ALT) && key == Keys.P, "Ctrl+Alt+P");
+            ok(Logic.ParseHotkey("Ctrl+Shift+F9", out mods, out key) && key == Keys.F9 && mods == (Logic.MOD_CTRL | Logic.MOD_SHIFT), "F9");
             ok(Logic.ParseHotkey("ctrl + shift + space", out mods, out key) && key == Keys.Space, "space 小文字");
             ok(Logic.ParseHotkey("Win+Alt+1", out mods, out key) && key == Keys.D1, "数字");
             ok(!Logic.ParseHotkey("P", out mods, out key), "修飾なしはだめ");

@@ -22,7 +22,7 @@ namespace BelmeNia
         private readonly FlowLayoutPanel row = new FlowLayoutPanel
         {
             AutoSize = true, WrapContents = false, Padding = new Padding(4),
-            BackColor = Color.FromArgb(255, 250, 240),
+            BackColor = OFF,
         };
         private readonly Dictionary<Tool, Button> tools = new Dictionary<Tool, Button>();
         private readonly List<Button> colors = new List<Button>();
@@ -81,9 +81,7 @@ namespace BelmeNia
             Gap();
             foreach (float w in new[] { 2f, 4f, 8f })
             {
-                // Copied into ww so that each lambda captures its own width.
-                float ww = w;
-                var b = B(w == 2 ? "細" : w == 4 ? "中" : "太", "太さ（ホイールでも）", () => app.SetWidth(ww));
+                var b = B(w == 2 ? "細" : w == 4 ? "中" : "太", "太さ（ホイールでも）", () => app.SetWidth(w));
                 b.Tag = w;
                 widths.Add(b);
             }
